@@ -62,4 +62,64 @@ namespace RemoteDesk.Core.Signaling
         [JsonPropertyName("items")]
         public List<FsItemModel> Items { get; set; } = new();
     }
+
+    public class MouseEventPayload
+    {
+        /// <summary>
+        /// Normalized position in the remote frame, 0.0 to 1.0.
+        /// </summary>
+        [JsonPropertyName("x")]
+        public double X { get; set; }
+
+        [JsonPropertyName("y")]
+        public double Y { get; set; }
+
+        /// <summary>
+        /// "left", "right" or "middle"; null on moves and wheel turns.
+        /// </summary>
+        [JsonPropertyName("button")]
+        public string? Button { get; set; }
+
+        [JsonPropertyName("deltaY")]
+        public int DeltaY { get; set; }
+    }
+
+    public class ChatMessagePayload
+    {
+        [JsonPropertyName("sender")]
+        public string Sender { get; set; } = string.Empty;
+
+        [JsonPropertyName("text")]
+        public string Text { get; set; } = string.Empty;
+
+        /// <summary>
+        /// Unix time in milliseconds.
+        /// </summary>
+        [JsonPropertyName("timestamp")]
+        public long Timestamp { get; set; }
+    }
+
+    public class ClipboardPayload
+    {
+        [JsonPropertyName("text")]
+        public string? Text { get; set; }
+    }
+
+    public class FsListPayload
+    {
+        /// <summary>
+        /// The folder asked for; empty for the top level.
+        /// </summary>
+        [JsonPropertyName("path")]
+        public string Path { get; set; } = string.Empty;
+    }
+
+    public class NewClientNotification
+    {
+        [JsonPropertyName("session_id")]
+        public string SessionId { get; set; } = string.Empty;
+
+        [JsonPropertyName("hostname")]
+        public string Hostname { get; set; } = string.Empty;
+    }
 }

@@ -1,0 +1,9 @@
+namespace RemoteDesk.Core.Config
+{
+    public enum EncryptionMode
+    {
+        BankingAes256,
+        RustDeskChaCha20,
+        TurboLan
+    }
+}
