@@ -20,7 +20,7 @@ namespace RemoteDesk.Core.Config
         /// <summary>ID de 9 dígitos deste computador, gerado uma vez e mantido em disco.</summary>
         public static string DeviceId => _deviceId.Value;
 
-        public static string HttpApiUrl => ClientSettingsService.ServerUrl.Trim().TrimEnd('/');
+        public static string HttpApiUrl => ClientSettingsService.ServerUrl.TrimEnd('/');
 
         /// <summary>Endereço de sinalização: http vira ws, https vira wss, caminho /ws.</summary>
         public static string WsUrl
