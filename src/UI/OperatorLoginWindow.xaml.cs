@@ -76,8 +76,9 @@ namespace RemoteDesk.UI
             {
                 e.Handled = true;
                 // Enter in either field goes through the same validation path as clicking the
-                // button; marking it handled prevents further Enter processing.
-                BtnLogin_Click(sender, e);
+                // button, and like a click does nothing while a login is pending; marking it
+                // handled prevents further Enter processing.
+                if (BtnLogin.IsEnabled) BtnLogin_Click(sender, e);
             }
         }
 

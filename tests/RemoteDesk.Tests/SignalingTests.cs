@@ -31,6 +31,11 @@ namespace RemoteDesk.Tests
 
             await computer.ConnectAsync();
             await computer.SendActionAsync("register", new { device_id = ComputerId });
+            // The relay answers each connection in order, so this error means it has the registration.
+            var registered = new TaskCompletionSource<string>();
+            computer.OnErrorMessage += m => registered.TrySetResult(m);
+            await computer.SendActionAsync("sessionRequest", new { target_id = "000000000" });
+            await registered.Within();
             await technician.ConnectAsync();
             await technician.SendActionAsync("sessionRequest", new { target_id = ComputerId });
             Assert.Equal(ComputerId, await accepted.Within());
@@ -64,6 +69,19 @@ namespace RemoteDesk.Tests
             await technician.SendActionAsync("sessionRequest", new { target_id = "999999999" });
 
             Assert.Contains("999999999", await error.Within());
+        }
+
+        [Fact]
+        public async Task Connecting_again_keeps_the_new_connection()
+        {
+            await using var server = await TestSupport.StartServerAsync();
+            using var client = new SignalingClient { AutoReconnect = false };
+
+            await client.ConnectAsync();
+            await client.ConnectAsync();
+            await Task.Delay(500);
+
+            Assert.True(client.IsConnected);
         }
 
         [Fact]

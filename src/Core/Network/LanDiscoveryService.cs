@@ -103,6 +103,7 @@ namespace RemoteDesk.Core.Network
             catch (Exception ex)
             {
                 Console.WriteLine($"[LAN Discovery] Falha ao iniciar UDP 21119: {ex.Message}");
+                Stop();
             }
         }
 

@@ -74,22 +74,6 @@ namespace RemoteDesk.Core.Signaling
             }
             catch (Exception ex)
             {
-                // Fallback automático para o endereço fixo caso a conexão sem TLS falhe
-                if (url != "ws://192.168.3.229:8080/ws" && !IsSecureUrl(url))
-                {
-                    try
-                    {
-                        _ws.Dispose();
-                        _ws = new ClientWebSocket();
-                        _ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(15);
-                        await _ws.ConnectAsync(new Uri("ws://192.168.3.229:8080/ws"), _cts.Token);
-                        StartPingTimer();
-                        OnConnected?.Invoke();
-                        _ = ReceiveLoopAsync(_cts.Token);
-                        return;
-                    }
-                    catch { }
-                }
                 OnDisconnected?.Invoke();
                 if (AutoReconnect && !_isExplicitDisconnect)
                 {
@@ -103,12 +87,6 @@ namespace RemoteDesk.Core.Signaling
         {
             _isExplicitDisconnect = true;
             InternalDisconnect(notify: true);
-        }
-
-        private static bool IsSecureUrl(string url)
-        {
-            return Uri.TryCreate(url, UriKind.Absolute, out var uri)
-                && string.Equals(uri.Scheme, "wss", StringComparison.OrdinalIgnoreCase);
         }
 
         private void InternalDisconnect(bool notify)
@@ -187,25 +165,7 @@ namespace RemoteDesk.Core.Signaling
                     _ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(15);
 
                     string url = _lastUrl ?? RemoteDesk.Core.Config.AppConfig.WsUrl;
-                    try
-                    {
-                        await _ws.ConnectAsync(new Uri(url), _cts.Token);
-                    }
-                    catch
-                    {
-                        // Fallback automático para o endereço fixo caso a conexão sem TLS falhe
-                        if (url != "ws://192.168.3.229:8080/ws" && !IsSecureUrl(url))
-                        {
-                            _ws.Dispose();
-                            _ws = new ClientWebSocket();
-                            _ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(15);
-                            await _ws.ConnectAsync(new Uri("ws://192.168.3.229:8080/ws"), _cts.Token);
-                        }
-                        else
-                        {
-                            throw;
-                        }
-                    }
+                    await _ws.ConnectAsync(new Uri(url), _cts.Token);
 
                     if (_ws.State == WebSocketState.Open)
                     {
@@ -318,10 +278,16 @@ namespace RemoteDesk.Core.Signaling
             }
             finally
             {
-                InternalDisconnect(notify: true);
-                if (AutoReconnect && !_isExplicitDisconnect)
+                // A cancelled token means Disconnect, a close frame or a new ConnectAsync has
+                // already torn this connection down; doing it again would notify twice or end
+                // the new connection.
+                if (!ct.IsCancellationRequested)
                 {
-                    StartReconnectLoop();
+                    InternalDisconnect(notify: true);
+                    if (AutoReconnect && !_isExplicitDisconnect)
+                    {
+                        StartReconnectLoop();
+                    }
                 }
             }
         }
