@@ -55,11 +55,11 @@ public partial class MainWindow : Window
 
         var client = new SignalingClient();
         client.OnSessionWaitingApproval += msg => this.Dispatcher.Invoke(() => TxtStatus.Text = msg);
-        client.OnErrorMessage += msg =>
+        client.OnErrorMessage += msg => this.Dispatcher.Invoke(() =>
         {
             ModernMessageBox.Show(this, msg, "RemoteDesk", MessageBoxButton.OK, MessageBoxImage.Error);
             client.Dispose();
-        };
+        });
         client.OnSessionAccepted += _ => this.Dispatcher.Invoke(() =>
         {
             TxtStatus.Text = "";
