@@ -102,7 +102,7 @@ namespace RemoteDesk.Core.Network
             }
             catch (Exception ex)
             {
-                Console.WriteLine($"[LAN Discovery] Falha ao iniciar UDP 21119: {ex.Message}");
+                Console.WriteLine($"[LAN Discovery] Falha ao iniciar UDP {DiscoveryPort}: {ex.Message}");
                 Stop();
             }
         }

@@ -63,10 +63,9 @@ namespace RemoteDesk.Core.Signaling
             // Ativa o Keep-Alive nativo de WebSocket a cada 15 segundos
             _ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(15);
             
-            string url = _lastUrl;
             try
             {
-                await _ws.ConnectAsync(new Uri(url), _cts.Token);
+                await _ws.ConnectAsync(new Uri(_lastUrl), _cts.Token);
                 StartPingTimer();
                 OnConnected?.Invoke();
 
@@ -164,8 +163,7 @@ namespace RemoteDesk.Core.Signaling
                     _ws = new ClientWebSocket();
                     _ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(15);
 
-                    string url = _lastUrl ?? RemoteDesk.Core.Config.AppConfig.WsUrl;
-                    await _ws.ConnectAsync(new Uri(url), _cts.Token);
+                    await _ws.ConnectAsync(new Uri(_lastUrl ?? RemoteDesk.Core.Config.AppConfig.WsUrl), _cts.Token);
 
                     if (_ws.State == WebSocketState.Open)
                     {

@@ -5,7 +5,7 @@ using RemoteDesk.Core.Network;
 
 namespace RemoteDesk.Core.Signaling
 {
-    // Payload for KeyEventPayload: {"keyCode": 65, "modifiers": 0}
+    // Payload for keyDown and keyUp: {"keyCode": 65, "modifiers": 0}
     public class KeyEventPayload
     {
         /// <summary>
