@@ -173,7 +173,7 @@ public partial class RemoteSessionViewerWindow : Window
         {
             this.Dispatcher.BeginInvoke(
                 System.Windows.Threading.DispatcherPriority.Render,
-                (Action)RenderLatestFrame);
+                RenderLatestFrame);
         }
     }
 
@@ -248,7 +248,7 @@ public partial class RemoteSessionViewerWindow : Window
             {
                 this.Dispatcher.BeginInvoke(
                     System.Windows.Threading.DispatcherPriority.Render,
-                    (Action)RenderLatestFrame);
+                    RenderLatestFrame);
             }
         }
     }
