@@ -134,39 +134,39 @@ public partial class SettingsWindow : Window
     {
         // Settings are written into the shared Current object only here, so Cancel leaves them
         // untouched.
-        var d = ClientSettingsService.Current;
+        var settings = ClientSettingsService.Current;
 
         // Segurança
-        if (RadioEncBanking.IsChecked == true) d.EncryptionMode = EncryptionMode.BankingAes256;
-        else if (RadioEncRustDesk.IsChecked == true) d.EncryptionMode = EncryptionMode.RustDeskChaCha20;
-        else if (RadioEncTurbo.IsChecked == true) d.EncryptionMode = EncryptionMode.TurboLan;
+        if (RadioEncBanking.IsChecked == true) settings.EncryptionMode = EncryptionMode.BankingAes256;
+        else if (RadioEncRustDesk.IsChecked == true) settings.EncryptionMode = EncryptionMode.RustDeskChaCha20;
+        else if (RadioEncTurbo.IsChecked == true) settings.EncryptionMode = EncryptionMode.TurboLan;
 
-        d.RequireFingerprint = ChkRequireFingerprint.IsChecked == true;
-        d.UnattendedEnabled = ChkUnattended.IsChecked == true;
-        d.UnattendedPassword = TxtUnattendedPass.Password;
+        settings.RequireFingerprint = ChkRequireFingerprint.IsChecked == true;
+        settings.UnattendedEnabled = ChkUnattended.IsChecked == true;
+        settings.UnattendedPassword = TxtUnattendedPass.Password;
 
         // Tela
-        d.FpsTarget = RadioFps30.IsChecked == true ? 30 : 60;
-        d.HardwareAcceleration = ChkHwAccel.IsChecked == true;
-        d.VirtualDisplayEnabled = ChkVirtualDisplay.IsChecked == true;
+        settings.FpsTarget = RadioFps30.IsChecked == true ? 30 : 60;
+        settings.HardwareAcceleration = ChkHwAccel.IsChecked == true;
+        settings.VirtualDisplayEnabled = ChkVirtualDisplay.IsChecked == true;
         
         if (CmbVirtualResolution.SelectedItem is ComboBoxItem cbi && cbi.Content is not null)
         {
-            d.VirtualDisplayResolution = cbi.Content.ToString() ?? "1920x1080";
+            settings.VirtualDisplayResolution = cbi.Content.ToString() ?? "1920x1080";
         }
 
         // Rede
         string cleanUrl = TxtServerUrl.Text.Trim();
         // An empty box keeps the previous server URL instead of clearing it.
-        if (!string.IsNullOrEmpty(cleanUrl)) d.ServerUrl = cleanUrl;
-        d.LanDiscoveryEnabled = ChkLanDiscovery.IsChecked == true;
+        if (!string.IsNullOrEmpty(cleanUrl)) settings.ServerUrl = cleanUrl;
+        settings.LanDiscoveryEnabled = ChkLanDiscovery.IsChecked == true;
 
         // Sistema
-        d.StartWithWindows = ChkStartWindows.IsChecked == true;
-        d.StartMinimized = ChkStartMinimized.IsChecked == true;
+        settings.StartWithWindows = ChkStartWindows.IsChecked == true;
+        settings.StartMinimized = ChkStartMinimized.IsChecked == true;
 
         // The startup entry is applied right away, before the settings file is saved.
-        StartupService.SetEnabled(d.StartWithWindows);
+        StartupService.SetEnabled(settings.StartWithWindows);
 
         // Persiste Company Key separadamente
         string cleanKey = TxtCompanyKey.Text.Trim().ToUpper();
