@@ -351,23 +351,23 @@ namespace RemoteDesk.Core.Signaling
                         break;
                         
                     case "mouseMove":
-                        var mfv = JsonSerializer.Deserialize<MouseEventPayload>(payload.GetRawText());
-                        if (mfv != null) OnMouseMoveReceived?.Invoke(mfv);
+                        var mouseMove = JsonSerializer.Deserialize<MouseEventPayload>(payload.GetRawText());
+                        if (mouseMove != null) OnMouseMoveReceived?.Invoke(mouseMove);
                         break;
                         
                     case "mouseDown":
-                        var mfd = JsonSerializer.Deserialize<MouseEventPayload>(payload.GetRawText());
-                        if (mfd != null) OnMouseDownReceived?.Invoke(mfd);
+                        var mouseDown = JsonSerializer.Deserialize<MouseEventPayload>(payload.GetRawText());
+                        if (mouseDown != null) OnMouseDownReceived?.Invoke(mouseDown);
                         break;
                         
                     case "mouseUp":
-                        var mfu = JsonSerializer.Deserialize<MouseEventPayload>(payload.GetRawText());
-                        if (mfu != null) OnMouseUpReceived?.Invoke(mfu);
+                        var mouseUp = JsonSerializer.Deserialize<MouseEventPayload>(payload.GetRawText());
+                        if (mouseUp != null) OnMouseUpReceived?.Invoke(mouseUp);
                         break;
                         
                     case "mouseWheel":
-                        var mwh = JsonSerializer.Deserialize<MouseEventPayload>(payload.GetRawText());
-                        if (mwh != null) OnMouseWheelReceived?.Invoke(mwh);
+                        var mouseWheel = JsonSerializer.Deserialize<MouseEventPayload>(payload.GetRawText());
+                        if (mouseWheel != null) OnMouseWheelReceived?.Invoke(mouseWheel);
                         break;
                         
                     case "keyDown":
